@@ -427,7 +427,7 @@ public class MainForm : Form
     /// </summary>
     private void ApplySavedSelections()
     {
-        var saved = SettingsStore.TryLoad() != null;
+        var saved = SettingsStore.TryLoad()?.BridgeIn.Count > 0;
         var settings = SettingsStore.TryLoad() ?? new PortSelectionSettings();
 
         SelectByName(_uf1InCombo, settings.Uf1In?.Name);
