@@ -1027,6 +1027,9 @@ public class MainForm : Form
         {
             DropDownStyle = ComboBoxStyle.DropDownList,
             DisplayMember = nameof(MidiPortInfo.Name),
+            // Its own binding context binds the port list at once, so a row
+            // built before it joins the form is not left on the first port.
+            BindingContext = new BindingContext(),
             Width = 280
         };
         return combo;
