@@ -394,6 +394,10 @@ public class MainForm : Form
         // Form handle is real by the time InitializeHotkeys is called; the
         // manager needs a Windows message target to receive WM_HOTKEY.
         Load += (_, _) => InitializeHotkeys();
+        // The runner also switches Track-Follow by itself (Plug-In / V-Pot
+        // Assignment on the controller), so the mode UI follows it on a timer.
+        var modeTimer = new System.Windows.Forms.Timer(components!) { Interval = 250, Enabled = true };
+        modeTimer.Tick += (_, _) => RefreshBridgeModeUi();
         RefreshPorts();
         ApplySavedSelections();
         RefreshAutoToggleCheckboxText();
