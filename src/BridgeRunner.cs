@@ -282,7 +282,7 @@ public sealed class BridgeRunner : IDisposable
         if (_disposed) return;
         _disposed = true;
         Stop();
-        // Disposed before handlers are detached; a callback already in flight sees _disposed under
+        // Disposed before handlers are detached; a callback that runs later sees _disposed under
         // the lock and returns.
         try { _replayDebounceTimer.Dispose(); } catch { }
         _uf1Input.MessageReceived -= _uf1Handler;
@@ -290,9 +290,14 @@ public sealed class BridgeRunner : IDisposable
             _bridgeInputs[i].MessageReceived -= _bridgeHandlers[i];
 
         _uf1Input.Dispose();
-        _uf1Output.Dispose();
         foreach (var p in _bridgeInputs) p.Dispose();
-        foreach (var p in _bridgeOutputs) p.Dispose();
+        // Outputs are released under the lock, so a replay or message already being routed
+        // finishes its sends first.
+        lock (_lock)
+        {
+            _uf1Output.Dispose();
+            foreach (var p in _bridgeOutputs) p.Dispose();
+        }
     }
 
     private void OnReplayDebounceFired(object? state)

@@ -1099,10 +1099,12 @@ public class MainForm : Form
 
         var bridgeInClients = new List<IMidiInputPort>();
         var bridgeOutClients = new List<IMidiOutputPort>();
+        NAudioMidiInputPort? uf1InPort = null;
+        NAudioMidiOutputPort? uf1OutPort = null;
         try
         {
-            var uf1InPort = new NAudioMidiInputPort(uf1In.DeviceId);
-            var uf1OutPort = new NAudioMidiOutputPort(uf1Out.DeviceId);
+            uf1InPort = new NAudioMidiInputPort(uf1In.DeviceId);
+            uf1OutPort = new NAudioMidiOutputPort(uf1Out.DeviceId);
             int bridgeCount = _bridgeInCombos.Count;
             for (int i = 0; i < bridgeCount; i++)
             {
@@ -1140,6 +1142,9 @@ public class MainForm : Form
         }
         catch (Exception ex)
         {
+            try { _runner?.Dispose(); } catch { }
+            try { uf1InPort?.Dispose(); } catch { }
+            try { uf1OutPort?.Dispose(); } catch { }
             foreach (var p in bridgeInClients)
             {
                 try { p.Dispose(); } catch { }
