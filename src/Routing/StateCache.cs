@@ -15,10 +15,10 @@ public sealed class StateCache
     /// <summary>
     /// Key middle element is the SysEx command byte, always 0x12 here, and the last is bytes[6].
     /// </summary>
-    private readonly Dictionary<(int Bridge, byte HuiChan, byte Char), byte[]> _display = new();
-    private readonly Dictionary<(int Bridge, byte Channel), byte[]> _faders = new();
+    private readonly Dictionary<(int Bridge, byte Command, byte Offset), byte[]> _display = new();
+    private readonly Dictionary<(int Bridge, byte Status), byte[]> _faders = new();
     private readonly Dictionary<(int Bridge, byte Note), byte[]> _notes = new();
-    private readonly Dictionary<(int Bridge, byte Note), byte[]> _vpotLed = new();
+    private readonly Dictionary<(int Bridge, byte Controller), byte[]> _vpotLed = new();
 
     public void Observe(int bridgeIndex, ReadOnlySpan<byte> bytes)
     {
@@ -34,8 +34,8 @@ public sealed class StateCache
             byte cmd = bytes[5];
             if (cmd == 0x12 && bytes.Length >= 8)
             {
-                byte chan = bytes[6];
-                _display[(bridgeIndex, cmd, chan)] = bytes.ToArray();
+                byte offset = bytes[6];
+                _display[(bridgeIndex, cmd, offset)] = bytes.ToArray();
             }
             return;
         }
