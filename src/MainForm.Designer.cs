@@ -82,7 +82,7 @@ public class MainForm : Form
     private readonly NotifyIcon _trayIcon;
     private readonly ToolStripMenuItem _trayToggleItem;
 
-    // Newsfeed banner chrome (Phase 9.5b). Lives at the top of the form,
+    // Newsfeed banner chrome. Lives at the top of the form,
     // hidden by default and revealed once the newsfeed fetch completes.
     // The dismiss X hides for the current session — the banner comes back
     // next time the user launches the app, which is the right cadence for
@@ -420,7 +420,7 @@ public class MainForm : Form
     }
 
     // -----------------------------------------------------------------
-    // Settings persistence (Phase 8.9)
+    // Settings persistence
     // -----------------------------------------------------------------
 
     /// <summary>
