@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using ControllerHelper.Hotkeys;
 using Serilog;
 
 namespace ControllerHelper.Settings;
@@ -29,24 +30,24 @@ public sealed class PortSelectionSettings
     /// <summary>Global hotkey bindings for switching the bridge on, pausing it,
     /// or toggling between the two states.</summary>
     [JsonPropertyName("hotkeyBridgeOn")]
-    public ControllerHelper.Hotkeys.HotkeyBinding HotkeyBridgeOn { get; set; } = new()
+    public HotkeyBinding HotkeyBridgeOn { get; set; } = new()
     {
-        Modifiers = 3u,
-        Key       = (uint)System.Windows.Forms.Keys.D1,
+        Modifiers = HotkeyBinding.ModControl | HotkeyBinding.ModAlt,
+        Key       = (uint)Keys.D1,
     };
 
     [JsonPropertyName("hotkeyBridgePaused")]
-    public ControllerHelper.Hotkeys.HotkeyBinding HotkeyBridgePaused { get; set; } = new()
+    public HotkeyBinding HotkeyBridgePaused { get; set; } = new()
     {
-        Modifiers = 3u,
-        Key       = (uint)System.Windows.Forms.Keys.D2,
+        Modifiers = HotkeyBinding.ModControl | HotkeyBinding.ModAlt,
+        Key       = (uint)Keys.D2,
     };
 
     [JsonPropertyName("hotkeyBridgeToggle")]
-    public ControllerHelper.Hotkeys.HotkeyBinding HotkeyBridgeToggle { get; set; } = new()
+    public HotkeyBinding HotkeyBridgeToggle { get; set; } = new()
     {
-        Modifiers = 3u,
-        Key       = (uint)System.Windows.Forms.Keys.B,
+        Modifiers = HotkeyBinding.ModControl | HotkeyBinding.ModAlt,
+        Key       = (uint)Keys.B,
     };
 
     /// <summary>Toggle EXT PASSTHRU when leaving PLUG-IN MODE.</summary>
