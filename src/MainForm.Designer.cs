@@ -561,7 +561,7 @@ public class MainForm : Form
     {
         try
         {
-            var client = new NewsfeedClient(null, null);
+            var client = new NewsfeedClient();
             var item = await client.FetchAsync();
             if (item != null && !string.IsNullOrWhiteSpace(item.Headline))
             {
@@ -598,7 +598,7 @@ public class MainForm : Form
 
         try
         {
-            System.Diagnostics.Process.Start(new ProcessStartInfo
+            Process.Start(new ProcessStartInfo
             {
                 FileName = _newsUrl,
                 UseShellExecute = true
@@ -619,12 +619,11 @@ public class MainForm : Form
     {
         try
         {
-            var processInfo = new ProcessStartInfo
+            Process.Start(new ProcessStartInfo
             {
                 FileName = SupportUrl,
                 UseShellExecute = true
-            };
-            System.Diagnostics.Process.Start(processInfo);
+            });
         }
         catch (Exception ex)
         {
@@ -641,7 +640,7 @@ public class MainForm : Form
     {
         try
         {
-            var client = new VersionCheckClient(null, null);
+            var client = new VersionCheckClient();
             var info = await client.FetchAsync();
             if (info == null || string.IsNullOrWhiteSpace(info.Version))
             {
@@ -659,7 +658,7 @@ public class MainForm : Form
             _updateLink.Text = $"ControllerHelper {info.Version} is available  →";
             if (!string.IsNullOrWhiteSpace(info.ReleaseNotes))
             {
-                new System.Windows.Forms.ToolTip().SetToolTip(_updateLink, info.ReleaseNotes);
+                new ToolTip().SetToolTip(_updateLink, info.ReleaseNotes);
             }
             _updateBanner.Visible = true;
             Log.Information("Update available: {Remote} (current {Local})", info.Version, AppVersion);
@@ -683,7 +682,7 @@ public class MainForm : Form
 
         try
         {
-            System.Diagnostics.Process.Start(new ProcessStartInfo
+            Process.Start(new ProcessStartInfo
             {
                 FileName = _updateUrl,
                 UseShellExecute = true
@@ -989,13 +988,12 @@ public class MainForm : Form
         // visible in the label.
         try
         {
-            System.IO.Directory.CreateDirectory(LoggingSetup.LogDirectory);
-            var processInfo = new ProcessStartInfo
+            Directory.CreateDirectory(LoggingSetup.LogDirectory);
+            Process.Start(new ProcessStartInfo
             {
                 FileName = LoggingSetup.LogDirectory,
                 UseShellExecute = true
-            };
-            System.Diagnostics.Process.Start(processInfo);
+            });
         }
         catch (Exception ex)
         {
