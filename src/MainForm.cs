@@ -307,7 +307,7 @@ public class MainForm : Form
             AutoSize = true,
             LinkBehavior = LinkBehavior.HoverUnderline,
             Margin = new Padding(0, 2, 8, 0),
-            Font = new Font(SystemFonts.DefaultFont, FontStyle.Bold)
+            Font = BoldFont()
         };
         _updateLink.LinkClicked += (_, _) => OpenUpdateUrl();
 
@@ -1005,9 +1005,9 @@ public class MainForm : Form
     {
         if (header)
         {
-            parent.Controls.Add(new Label { Text = "", AutoSize = true, Font = new Font(SystemFonts.DefaultFont, FontStyle.Bold) });
-            parent.Controls.Add(new Label { Text = "Input", AutoSize = true, Font = new Font(SystemFonts.DefaultFont, FontStyle.Bold) });
-            parent.Controls.Add(new Label { Text = "Output", AutoSize = true, Font = new Font(SystemFonts.DefaultFont, FontStyle.Bold) });
+            parent.Controls.Add(new Label { Text = "", AutoSize = true, Font = BoldFont() });
+            parent.Controls.Add(new Label { Text = "Input", AutoSize = true, Font = BoldFont() });
+            parent.Controls.Add(new Label { Text = "Output", AutoSize = true, Font = BoldFont() });
             return;
         }
 
